@@ -44,14 +44,14 @@ namespace Subtitle
                             Console.WriteLine("参数若不设置，则为默认值");
                             Console.ResetColor();
                         }
-                        else if (ss.Length == 3) 
+                        else if (ss.Length == 3 || (ss.Length == 2 && ss[1] != "-list")) 
                         {
                             switch (ss[1]) 
                             {
                                 case "interval":
                                     try 
                                     {
-                                        interval = int.Parse(ss[2]);
+                                        interval = ss.Length == 3 ? int.Parse(ss[2]) : 10;
                                         Console.ForegroundColor = ConsoleColor.Blue;
                                         Console.WriteLine("已将设置interval设置为{0}", interval);
                                         Console.ResetColor();
@@ -66,7 +66,7 @@ namespace Subtitle
                                 case "distance":
                                     try 
                                     {
-                                        distance = int.Parse(ss[2]);
+                                        distance = ss.Length == 3 ? int.Parse(ss[2]) : 2;
                                         Console.ForegroundColor = ConsoleColor.Blue;
                                         Console.WriteLine("已将设置distance设置为{0}", distance);
                                         Console.ResetColor();
@@ -91,6 +91,7 @@ namespace Subtitle
                             {
                                 Console.ForegroundColor = ConsoleColor.Blue;
                                 Console.WriteLine("interval:    {0}", interval);
+                                Console.WriteLine("distance:    {0}", distance);
                                 Console.ResetColor();
                             }
                         }
@@ -136,14 +137,14 @@ namespace Subtitle
                     Console.WriteLine("正在尝试读取" + input + ".txt");
                     try 
                     {
-                        string[] ss = File.ReadAllLines(@"txt\" + input + ".txt");
-                        Directory.CreateDirectory(@"subtitles\" + input);
+                        string[] ss = File.ReadAllLines(@"txt/" + input + ".txt");
+                        Directory.CreateDirectory(@"subtitles/" + input);
                         // File.Create truncates any existing file, so a rerun starts from empty
                         // files. Without it, the append-only writes below would pile onto the
                         // previous output.
-                        File.Create(@"subtitles\" + input + @"\timer.mcfunction").Close();
-                        File.Create(@"subtitles\" + input + @"\start.mcfunction").Close();
-                        File.Create(@"subtitles\" + input + @"\end.mcfunction").Close();
+                        File.Create(@"subtitles/" + input + @"/timer.mcfunction").Close();
+                        File.Create(@"subtitles/" + input + @"/start.mcfunction").Close();
+                        File.Create(@"subtitles/" + input + @"/end.mcfunction").Close();
                         // ReadAndWrite must come after the File.Create calls, because it only
                         // appends to timer.mcfunction.
                         ReadAndWrite(ss, input);
@@ -166,17 +167,17 @@ namespace Subtitle
 
         private static void WriteEnd(string s) 
         {
-            File.WriteAllLines(@"subtitles\" + s + @"\end.mcfunction", new string[] {
+            File.WriteAllLines(@"subtitles/" + s + @"/end.mcfunction", new string[] {
                 "tag @a remove subt_" + s + "_tag",
                 "tag @a remove subt_watching",
                 "scoreboard players set subt_" + s + " subt_timer -1",
-                "kill @e[tag=subt_line, type=armor_stand]"
+                "kill @e[tag=subt_line, type=text_display]"
             });
             // An optional hand-written _end file is appended after the generated commands, so its
             // commands run after the cleanup.
-            if (File.Exists(@"subtitles\" + s + @"\_end.mcfunction")) 
+            if (File.Exists(@"subtitles/" + s + @"/_end.mcfunction")) 
             {
-                File.AppendAllLines(@"subtitles\" + s + @"\end.mcfunction", File.ReadAllLines(@"subtitles\" + s + @"\_end.mcfunction"));
+                File.AppendAllLines(@"subtitles/" + s + @"/end.mcfunction", File.ReadAllLines(@"subtitles/" + s + @"/_end.mcfunction"));
             }
         }
 
@@ -185,20 +186,20 @@ namespace Subtitle
             // This appends to one tick file shared by every subtitle, so each generation adds two
             // more lines to it. The score only counts up while it is 0 or above. start sets it to
             // 0 and end sets it to -1, which stops the count.
-            File.AppendAllLines(@"subtitles\tick.mcfunction", new string[] {"execute as @a[tag=subt_" + s + "_tag] at @s run function subtitle:subtitles/" + s + "/timer",
+            File.AppendAllLines(@"subtitles/tick.mcfunction", new string[] {"execute as @a[tag=subt_" + s + "_tag] at @s run function subtitle:subtitles/" + s + "/timer",
                 "execute if score subt_" + s + " subt_timer matches 0.. run scoreboard players add subt_" + s + " subt_timer 1"});
         }
 
         private static void WriteStart(string s) 
         {
-            File.AppendAllLines(@"subtitles\" + s + @"\start.mcfunction", new string[] { @"tag @s add subt_watching"});
-            File.AppendAllLines(@"subtitles\" + s + @"\start.mcfunction", new string[] { @"tag @s add subt_" + s + "_tag"});
-            File.AppendAllLines(@"subtitles\" + s + @"\start.mcfunction", new string[] { "scoreboard players set subt_" + s + " subt_timer 0"});
+            File.AppendAllLines(@"subtitles/" + s + @"/start.mcfunction", new string[] { @"tag @s add subt_watching"});
+            File.AppendAllLines(@"subtitles/" + s + @"/start.mcfunction", new string[] { @"tag @s add subt_" + s + "_tag"});
+            File.AppendAllLines(@"subtitles/" + s + @"/start.mcfunction", new string[] { "scoreboard players set subt_" + s + " subt_timer 0"});
             // An optional _start file is appended the same way, after the timer has been reset to
             // 0.
-            if (File.Exists(@"subtitles\" + s + @"\_start.mcfunction")) 
+            if (File.Exists(@"subtitles/" + s + @"/_start.mcfunction")) 
             {
-                File.AppendAllLines(@"subtitles\" + s + @"\start.mcfunction", File.ReadAllLines(@"subtitles\" + s + @"\_start.mcfunction"));
+                File.AppendAllLines(@"subtitles/" + s + @"/start.mcfunction", File.ReadAllLines(@"subtitles/" + s + @"/_start.mcfunction"));
             }
         }
 
@@ -245,7 +246,7 @@ namespace Subtitle
                     // The line is written as UTF-8 bytes in append mode, and tmp already ends in
                     // "\n", so each command sits on its own line.
                     using (FileStream fs = 
-                        new FileStream(@"subtitles\" + name + @"\timer.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                        new FileStream(@"subtitles/" + name + @"/timer.mcfunction", FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                     {
                         byte[] bytes = Encoding.UTF8.GetBytes(tmp);
                         fs.Write(bytes, 0, bytes.Length);
@@ -260,7 +261,7 @@ namespace Subtitle
             // By now lines has already moved one interval past the last text line, so the end call
             // comes 120 steps after that. For example, three lines at interval 10 leave lines at
             // 30, and end runs at 150.
-            File.AppendAllLines(@"subtitles\" + name + @"\timer.mcfunction", new string[] {"execute if score subt_" + name + " subt_timer matches " + (
+            File.AppendAllLines(@"subtitles/" + name + @"/timer.mcfunction", new string[] {"execute if score subt_" + name + " subt_timer matches " + (
                 lines + 120) +" run function subtitle:subtitles/" + name + "/end"});
         }
     }
@@ -331,7 +332,7 @@ namespace Subtitle
                     if (_color != null) 
                     {
                         Console.ForegroundColor = ConsoleColor.Yellow;
-                        Console.WriteLine("[警告]在{0}行出现过多的颜色属性", i - 1);
+                        Console.WriteLine("[警告]在{0}行出现过多的颜色属性", i + 1);
                         Console.ResetColor();
                     }
                     _color = s;
@@ -343,7 +344,7 @@ namespace Subtitle
                 else 
                 {
                     Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine("[警告]在{0}行出现无效的属性", i - 1);
+                    Console.WriteLine("[警告]在{0}行出现无效的属性", i + 1);
                     Console.ResetColor();
                 }
             }
