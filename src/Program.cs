@@ -24,9 +24,10 @@ namespace Subtitle
             while(ru) 
             {
                 Console.Write(">>>");
-                string input = Console.ReadLine();
-                // Input starting with "*" is a command. Anything else is taken as a subtitle file
-                // name under txt, without the .txt extension.
+                string input = Console.ReadLine() ?? "*exit";
+                // Input starting with "*" is a command, and the end of the input counts as "*exit".
+                // Anything else is taken as a subtitle file name under txt, without the .txt
+                // extension.
                 if (input.StartsWith("*")) 
                 {
                     if (input.StartsWith("*set")) 
@@ -183,11 +184,16 @@ namespace Subtitle
 
         private static void WriteTick(string s)
         {
-            // This appends to one tick file shared by every subtitle, so each generation adds two
-            // more lines to it. The score only counts up while it is 0 or above. start sets it to
-            // 0 and end sets it to -1, which stops the count.
-            File.AppendAllLines(@"subtitles/tick.mcfunction", new string[] {"execute as @a[tag=subt_" + s + "_tag] at @s run function subtitle:subtitles/" + s + "/timer",
-                "execute if score subt_" + s + " subt_timer matches 0.. run scoreboard players add subt_" + s + " subt_timer 1"});
+            // One tick file is shared by every subtitle. The two lines of s are appended only when
+            // it does not hold them yet, so generating s again does not run its timer twice. The
+            // score only counts up while it is 0 or above. start sets it to 0 and end sets it to
+            // -1, which stops the count.
+            string[] tick = new string[] {"execute as @a[tag=subt_" + s + "_tag] at @s run function subtitle:subtitles/" + s + "/timer",
+                "execute if score subt_" + s + " subt_timer matches 0.. run scoreboard players add subt_" + s + " subt_timer 1"};
+            if (!File.Exists(@"subtitles/tick.mcfunction") || Array.IndexOf(File.ReadAllLines(@"subtitles/tick.mcfunction"), tick[0]) < 0)
+            {
+                File.AppendAllLines(@"subtitles/tick.mcfunction", tick);
+            }
         }
 
         private static void WriteStart(string s) 
@@ -227,10 +233,11 @@ namespace Subtitle
                 {
                     // lines is the subt_timer score at which this text line is summoned. The first
                     // line fires at 0 and each later one interval higher, so with interval 10 the
-                    // lines fire at 0, 10, 20. The subtitle text is inserted as-is inside the JSON
-                    // string.
+                    // lines fire at 0, 10, 20. The subtitle text is escaped for the JSON string and
+                    // then for the single-quoted NBT string that holds the JSON.
                     string tmp = "execute if score subt_" + name + " subt_timer matches " + lines + " run summon text_display ~" + 
-                    distance + " ~-5 ~ {billboard:\"center\",alignment:\"center\",Tags:[\"subt_line\"],text:'{\"text\":\"" + ss[i] + "\"";
+                    distance + " ~-5 ~ {billboard:\"center\",alignment:\"center\",Tags:[\"subt_line\"],text:'{\"text\":\"" +
+                    ss[i].Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\\", "\\\\").Replace("'", "\\'") + "\"";
                     if (t.Color != null) 
                     {
                         tmp = tmp + ",\"color\":\"" + t.Color + "\"";

@@ -22,7 +22,7 @@ namespace Subtitle.Tests
         }
 
         /// <summary>
-        /// Starts the built program in dir, types the lines and then *exit, and returns what it printed.
+        /// Starts the built program in dir, types the lines and closes its input, and returns what it printed.
         /// </summary>
         static string Run(string dir, params string[] typed)
         {
@@ -40,7 +40,6 @@ namespace Subtitle.Tests
                 {
                     p.StandardInput.WriteLine(line);
                 }
-                p.StandardInput.WriteLine("*exit");
                 p.StandardInput.Close();
                 string output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
@@ -57,13 +56,14 @@ namespace Subtitle.Tests
         [Fact]
         public void Generate_WritesTimerStartEndAndTick()
         {
-            string dir = Functions("demo", "Hello world", "####red|bold", "Second line", "#/#/ a note", "Third");
+            string dir = Functions("demo", "Hello world", "####red|bold", "Say \"hi\", it's \\ me", "#/#/ a note", "Third");
             Assert.Contains("字幕demo生成完毕!", Run(dir, "demo"));
+            // Quotes and backslashes are escaped for the JSON and then for the quoted NBT string.
             // The tag line styles only the next text line, the #/#/ line takes no time slot, and
             // end comes at the last line's 20 plus interval 10 plus 120.
             Assert.Equal(new[] {
                 "execute if score subt_demo subt_timer matches 0" + string.Format(Summon, 2, "Hello world", ""),
-                "execute if score subt_demo subt_timer matches 10" + string.Format(Summon, 2, "Second line", ",\"color\":\"red\",\"bold\":true"),
+                "execute if score subt_demo subt_timer matches 10" + string.Format(Summon, 2, "Say \\\\\"hi\\\\\", it\\'s \\\\\\\\ me", ",\"color\":\"red\",\"bold\":true"),
                 "execute if score subt_demo subt_timer matches 20" + string.Format(Summon, 2, "Third", ""),
                 "execute if score subt_demo subt_timer matches 150 run function subtitle:subtitles/demo/end"
             }, Read(dir, "demo/timer.mcfunction"));
@@ -90,7 +90,7 @@ namespace Subtitle.Tests
             string[] end = Read(dir, "a/end.mcfunction");
             Assert.Equal(6, end.Length);
             Assert.Equal("say bye", end[5]);
-            Assert.Equal(4, Read(dir, "tick.mcfunction").Length);
+            Assert.Equal(2, Read(dir, "tick.mcfunction").Length);
         }
 
         [Fact]
