@@ -20,8 +20,8 @@ namespace Subtitle
         {
             Console.WriteLine("字幕生成器 by Veltaza");
             Console.WriteLine("注意，请将字幕文件放到functions下的txt文件夹中，将本程序直接放到functions文件夹下，否则会读取失败");
-            bool ru = true;
-            while(ru) 
+            bool running = true;
+            while(running) 
             {
                 Console.Write(">>>");
                 string input = Console.ReadLine() ?? "*exit";
@@ -102,7 +102,7 @@ namespace Subtitle
                         switch (input) 
                         {
                             case "*exit":
-                                ru = false;
+                                running = false;
                                 break;
                             case "*help":
                                 Console.ForegroundColor = ConsoleColor.Blue;
